@@ -82,7 +82,7 @@ namespace DOOM.Levels
             Hashtable FloorGroups = new Hashtable();
             foreach (Wad.Sector Sector in this.Sectors)
             {
-                List<Wad.Line> Lines = new List<DOOM.WAD.Wad.Line>();
+                List<Wad.Line> Lines = new List<global::DOOM.WAD.Wad.Line>();
                 foreach (Wad.Line Line in Sector.ContainedLineDefs)
                 {
                     //NEVER EVER BUILD A LINE BETWEEN TWO VERTICES AT THE SAME POSISTION.
