@@ -1,0 +1,61 @@
+using System;
+using System.Collections;
+using System.Drawing;
+using System.Linq;
+using Microsoft.DirectX.Direct3D;
+using Xunit;
+
+namespace DOOM.Tests
+{
+    public class FormTests
+    {
+        public static CustomVertex.PositionColoredTextured[] Vertices(object Animation)
+        {
+            VertexBuffer Buffer = (VertexBuffer)Run.Field(Animation, "Geometry");
+            int Count = 3 * (int)Run.Field(Animation, "GeometryCount");
+            CustomVertex.PositionColoredTextured[] Read = (CustomVertex.PositionColoredTextured[])Buffer.Lock(0, 0, 0).Read(typeof(CustomVertex.PositionColoredTextured), Count);
+            Buffer.Unlock();
+            return Read;
+        }
+
+        [Fact]
+        public void ShowsTheLevelWithItsSkyFloorsAndWalls()
+        {
+            using (DOOM Game = Run.Viewer(new TestWad()))
+            {
+                // The form scales its 634 x 448 with the font, as Windows Forms does.
+                SizeF Scale = new SizeF(Game.CurrentAutoScaleDimensions.Width / 6, Game.CurrentAutoScaleDimensions.Height / 13);
+                Assert.Equal(new Size((int)Math.Round(634 * Scale.Width), (int)Math.Round(448 * Scale.Height)), Game.ClientSize);
+                Assert.Equal("DOOM", Game.Text);
+                Assert.Equal(16, Game.Icon.Width);
+                Assert.NotNull(Game.SkyTexture);
+
+                // STARTAN is opaque, the SLADRIP frames are not.
+                object Startan = ((IList)Run.Field(Game, "SolidWalls")).Cast<object>().Single();
+                object Sladrip = ((IList)Run.Field(Game, "TransparentWalls")).Cast<object>().Single();
+                Assert.Equal(3, ((ICollection)Run.Field(Sladrip, "TextureList")).Count);
+                CustomVertex.PositionColoredTextured[] Wall = Vertices(Startan);
+                Assert.Equal(6 * 6, Wall.Length);
+                Assert.Equal(new float[] { 0, 0, 128, 0, 0 }, new[] { Wall[0].X, Wall[0].Y, Wall[0].Z, Wall[0].Tu, Wall[0].Tv });
+                Assert.Equal(new float[] { 0, 128, 0, 16, 16 }, new[] { Wall[5].X, Wall[5].Y, Wall[5].Z, Wall[5].Tu, Wall[5].Tv });
+                Assert.Equal(0xA0A0A0, Wall[0].Color);
+
+                object[] Floors = (object[])Run.Field(Game, "Floors");
+                CustomVertex.PositionColoredTextured Floor = Floors.SelectMany(Vertices).First(v => v.Z == 16);
+                Assert.Equal(new[] { Floor.X / 64, 1 - Floor.Y / 64 }, new[] { Floor.Tu, Floor.Tv });
+                Assert.Equal(0xFFFFFF, Floor.Color);
+
+                Game.Render();
+                Assert.True(Game.RenderDevice.RenderState.ZBufferWriteEnable);
+                Game.Close();
+            }
+        }
+
+        [Fact]
+        public void ChoosesTheSkyByLevelName()
+        {
+            Exception Missing = Assert.Throws<Exception>(() => Run.Viewer(new TestWad(LevelName: "E2M1"), "E2M1"));
+            Assert.Equal("No sky texture in WAD!", Missing.Message);
+        }
+    }
+}

@@ -1,0 +1,100 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using DOOM.Levels;
+using DOOM.WAD;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace DOOM.Tests
+{
+    /// <summary>
+    /// What the tests share: the program's console output, its private state, and its message pump.
+    /// </summary>
+    static class Run
+    {
+        public static string CapturingOutput(Action Action)
+        {
+            TextWriter Original = Console.Out;
+            StringWriter Output = new StringWriter();
+            Console.SetOut(Output);
+            try
+            {
+                Action();
+            }
+            finally
+            {
+                Console.SetOut(Original);
+            }
+            return Output.ToString();
+        }
+
+        /// <summary>
+        /// Runs the program with the arguments given. Once its window shows, WhileShown is called
+        /// with it and the window is closed. Gives what the program printed.
+        /// </summary>
+        public static string Main(Action<DOOM> WhileShown, params string[] Arguments)
+        {
+            using (Timer Closer = new Timer())
+            {
+                Closer.Interval = 100;
+                Closer.Tick += (Sender, E) =>
+                {
+                    DOOM Game = Application.OpenForms.OfType<DOOM>().FirstOrDefault();
+                    if (Game == null || !Game.Visible)
+                        return;
+                    Closer.Stop();
+                    WhileShown(Game);
+                    Game.Close();
+                };
+                Closer.Start();
+                return CapturingOutput(() => typeof(DOOM).Assembly.EntryPoint.Invoke(null, new object[] { Arguments }));
+            }
+        }
+
+        /// <summary>
+        /// The viewer for the level, built as Program builds it before its music and frame loop.
+        /// </summary>
+        public static DOOM Viewer(TestWad WadFile, string LevelName = "E1M1")
+        {
+            DOOM Game = new DOOM();
+            Assert.True(Game.InitialiseDevice());
+            CapturingOutput(() =>
+            {
+                Game.WadFile = new Wad(WadFile.Write());
+                Game.CurrentLevel = new Level(Game.WadFile, LevelName);
+            });
+            Game.InitialiseWallBuffers();
+            Game.InitialiseFloorBuffers();
+            Game.InitialiseThingTextures();
+            Game.InitialiseSkyBuffer();
+            Game.StartUpdateEnvironment();
+            Game.Show();
+            return Game;
+        }
+
+        public static object Field(object Owner, string Name)
+        {
+            return Owner.GetType().GetField(Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Owner);
+        }
+
+        /// <summary>
+        /// Pumps the window messages, timers included, until Done holds or the seconds pass.
+        /// </summary>
+        public static bool PumpUntil(Func<bool> Done, double Seconds = 20)
+        {
+            DateTime End = DateTime.Now.AddSeconds(Seconds);
+            while (!Done())
+            {
+                if (DateTime.Now > End)
+                    return false;
+                Application.DoEvents();
+                System.Threading.Thread.Sleep(5);
+            }
+            return true;
+        }
+    }
+}
