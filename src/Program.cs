@@ -81,10 +81,19 @@ namespace DOOM
                         }
                     }
                 }
-                if (song != null)
+                // The player is kept until the frame loop ends, since its timer calls back into it.
+                // A song that MusPlayer refuses only prints its message, as a failing device does.
+                MusPlayer musPlayer = null;
+                if (song != null && midiDevice != null)
                 {
-                    // The player object is not kept here; only its constructor runs.
-                    new MusPlayer(midiDevice, song.Data);
+                    try
+                    {
+                        musPlayer = new MusPlayer(midiDevice, song.Data);
+                    }
+                    catch (Exception ex)
+                    {
+                        System.Console.WriteLine(ex.Message);
+                    }
                 }
 
                 // If the level has more than one Player1Start thing, the last one in the list sets
@@ -110,6 +119,7 @@ namespace DOOM
                     // which ends the loop.
                     Application.DoEvents();
                 }
+                GC.KeepAlive(musPlayer);
             }
         }
     }

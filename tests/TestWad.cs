@@ -96,6 +96,15 @@ namespace DOOM.Tests
             return Path;
         }
 
+        /// <summary>
+        /// A MUS song with one instrument, 30, around the score given.
+        /// </summary>
+        public static byte[] Mus(params byte[] Score)
+        {
+            return Encoding.ASCII.GetBytes("MUS\x1A").Concat(Short(Score.Length)).Concat(Short(18)).Concat(Short(1)).Concat(Short(0))
+                .Concat(Short(1)).Concat(Short(0)).Concat(Short(30)).Concat(Score).ToArray();
+        }
+
         static byte[] Short(int Value)
         {
             return new[] { (byte)Value, (byte)(Value >> 8) };

@@ -90,6 +90,8 @@ namespace DOOM.Music
 
 			if (porterr != MidiError.MMSYSERR_NOERROR)
 			{
+				// No handle was opened, so the finalizer has nothing to close.
+				GC.SuppressFinalize(this);
 				throw new Exception("Opening MIDI device failed with error " + porterr.ToString());
 			}
 		}
