@@ -941,6 +941,7 @@ namespace DOOM
                 // Create our device!
                 RenderDevice = new Device(0, DeviceType.Hardware, this,
                     CreateFlags.MixedVertexProcessing, presentParameters);
+                SpriteRenderer = new Sprite(RenderDevice);
 
                 // Call the method that resets any device state
                 RenderDevice.DeviceReset += new EventHandler(RenderDevice_DeviceReset);
@@ -1010,7 +1011,7 @@ namespace DOOM
                 w.Visible = false;
                 // Things without a sprite name stay invisible with TextureIndex -1, and DrawThings
                 // skips them.
-                if (n.SpriteName != null)
+                if (!string.IsNullOrEmpty(n.SpriteName))
                 {
                     w.Visible = true;
 
@@ -1113,6 +1114,9 @@ namespace DOOM
 
             // Draw the walls
             DrawWalls();
+
+            // Draw the things
+            DrawThings();
 
             // End the scene
             RenderDevice.EndScene();

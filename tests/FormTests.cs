@@ -49,13 +49,37 @@ namespace DOOM.Tests
                 Assert.True(Game.RenderDevice.RenderState.ZBufferWriteEnable);
                 Game.Close();
             }
+
+            Exception Missing = Assert.Throws<Exception>(() => Run.Viewer(new TestWad(SkyName: "SKY2")));
+            Assert.Equal("No sky texture in WAD!", Missing.Message);
         }
 
         [Fact]
-        public void ChoosesTheSkyByLevelName()
+        public void ShowsEachThingWithItsSpriteLoadedOnce()
         {
-            Exception Missing = Assert.Throws<Exception>(() => Run.Viewer(new TestWad(LevelName: "E2M1"), "E2M1"));
-            Assert.Equal("No sky texture in WAD!", Missing.Message);
+            using (DOOM Game = Run.Viewer(new TestWad()))
+            {
+                // Two player starts, two imps, a teleport landing and a tall green firestick.
+                Assert.Equal(new[] { true, true, true, true, false, true }, Game.WorkingThings.Select(t => t.Visible));
+                Assert.Equal(new[] { 0, 1, 0, 1, -1, 2 }, Game.WorkingThings.Select(t => t.TextureIndex));
+                Assert.Equal(3, Game.SpriteTextures.Count);
+
+                // Each frame draws the visible things, the firestick last.
+                Game.Render();
+                Assert.Same(Game.SpriteTextures[2].Image, Game.SpriteRenderer.Texture);
+                Assert.Equal(new float[] { 112, 16, 0 }, new[] { Game.SpriteRenderer.Position.X, Game.SpriteRenderer.Position.Y, Game.SpriteRenderer.Position.Z });
+                Game.Close();
+            }
+        }
+
+        [Theory]
+        [InlineData("E2M1", "SKY2")]
+        [InlineData("MAP11", "SKY1")]
+        [InlineData("MAP12", "SKY2")]
+        [InlineData("MAP21", "SKY3")]
+        public void ChoosesTheSkyByLevelName(string LevelName, string SkyName)
+        {
+            Run.Viewer(new TestWad(LevelName: LevelName, SkyName: SkyName), LevelName).Close();
         }
     }
 }

@@ -9,27 +9,28 @@ namespace DOOM.Tests
     /// <summary>
     /// Writes a tiny IWAD. Palette entry i is the grey (i, i, i); the patch WALL is 8 x 8 with the
     /// palette index 1 + column + 8 * row at each pixel. Textures: STARTAN (8 x 8), the animation
-    /// SLADRIP1 to SLADRIP3 (8 x 16, the lower half transparent) and SKY1 (16 x 8). Flats FLOOR and NUKAGE1 to NUKAGE3 come last,
-    /// between F_START and F_END. The map E1M1 holds a square room, sector 0 (0,0)-(128,128),
-    /// light 160, and east of it a triangle, sector 1, through (256,64), with floor 16, ceiling
-    /// 112, light 255 and the type given. They share the two-sided line 2, whose side in the
-    /// room has upper and lower walls and the flags given; line 5 has the line type given.
-    /// Things: Player1Start at (32,32) facing 0, an imp at (96,32), Player1Start at (64,96)
-    /// facing 90, an imp at (96,96), a teleport landing and a tall green firestick.
+    /// SLADRIP1 to SLADRIP3 (8 x 16, the lower half transparent) and the sky named (16 x 8).
+    /// Flats FLOOR and NUKAGE1 to NUKAGE3 come last, between F_START and F_END.
+    /// The map holds a square room, sector 0 (0,0)-(128,128), light 160, and east of it a
+    /// triangle, sector 1, through (256,64), with floor 16, ceiling 112, light 255 and the type
+    /// given. They share the two-sided line 2, whose side in the room has upper and lower walls
+    /// and the flags given; line 5 has the line type given. Things: Player1Start at (32,32)
+    /// facing 0, an imp at (96,32), Player1Start at (64,96) facing 180, an imp at (96,96), a
+    /// teleport landing and a tall green firestick.
     /// </summary>
     class TestWad
     {
         public readonly List<KeyValuePair<string, byte[]>> Lumps = new List<KeyValuePair<string, byte[]>>();
         public string Header = "IWAD";
 
-        public TestWad(int TriangleSectorType = 0, int SharedLineFlags = 4, int SlantedLineType = 0, string LevelName = "E1M1")
+        public TestWad(int TriangleSectorType = 0, int SharedLineFlags = 4, int SlantedLineType = 0, string LevelName = "E1M1", string SkyName = "SKY1")
         {
             byte[] Palette = new byte[768];
             for (int i = 0; i < Palette.Length; i++)
                 Palette[i] = (byte)(i / 3);
             Add("PLAYPAL", Palette);
             Add("PNAMES", Int(1), Name("WALL"));
-            Add("TEXTURE1", Textures(new[] { "STARTAN", "SLADRIP1", "SLADRIP2", "SLADRIP3", "SKY1" }));
+            Add("TEXTURE1", Textures(new[] { "STARTAN", "SLADRIP1", "SLADRIP2", "SLADRIP3", SkyName }));
             Add("WALL", Patch());
             Add("PLAYA1", Patch());
             Add("TROOA1", Patch());
@@ -37,7 +38,7 @@ namespace DOOM.Tests
 
             Add(LevelName);
             Add("THINGS",
-                Thing(32, 32, 0, 1), Thing(96, 32, 0, 3001), Thing(64, 96, 90, 1),
+                Thing(32, 32, 0, 1), Thing(96, 32, 0, 3001), Thing(64, 96, 180, 1),
                 Thing(96, 96, 0, 3001), Thing(16, 16, 0, 14), Thing(112, 16, 0, 45));
             // Lines 0, 1 and 3 close the room; 2 is shared; 4 and 5 close the triangle.
             Add("LINEDEFS",
@@ -145,7 +146,7 @@ namespace DOOM.Tests
             foreach (string TextureName in Names)
             {
                 Header.AddRange(Int(4 + 4 * Names.Length + Definitions.Count));
-                int Width = TextureName == "SKY1" ? 16 : 8;
+                int Width = TextureName.StartsWith("SKY") ? 16 : 8;
                 int Height = TextureName.StartsWith("SLADRIP") ? 16 : 8;
                 Definitions.AddRange(Name(TextureName).Concat(Int(0)).Concat(Short(Width)).Concat(Short(Height)).Concat(Int(0)));
                 Definitions.AddRange(Short(Width / 8));

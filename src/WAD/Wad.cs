@@ -830,7 +830,7 @@ namespace DOOM.WAD
                                 _SpriteName = "TBLU";
                                 break;
                             case ThingType.TallGreenFirestick:
-                                _SpriteName = "TGRE";
+                                _SpriteName = "TGRN";
                                 break;
                             case ThingType.TallRedFirestick:
                                 _SpriteName = "TRED";

@@ -121,10 +121,13 @@ namespace Microsoft.DirectX.Direct3D
     }
 
     /// <summary>
-    /// Draws nothing.
+    /// Keeps the texture and position it was last given to draw, and draws nothing.
     /// </summary>
     public class Sprite
     {
+        public Texture Texture;
+        public Vector3 Position;
+
         public Sprite(Device Device)
         {
         }
@@ -139,6 +142,8 @@ namespace Microsoft.DirectX.Direct3D
 
         public void Draw(Texture SourceTexture, Vector3 Center, Vector3 Position, int Colour)
         {
+            Texture = SourceTexture;
+            this.Position = Position;
         }
 
         public void End()
