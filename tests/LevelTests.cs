@@ -18,6 +18,7 @@ namespace DOOM.Tests
             Assert.Equal(1, Map.LevelIndex);
             Assert.Equal(new[] { 0, 1, 2, 3 }, Map.Sectors[0].ContainedLineDefs.Select(l => l.ID));
             Assert.Equal(new[] { Map.Sectors[1] }, Map.Sectors[0].AdjacentSectors);
+            Assert.Equal(new[] { Map.Sectors[0] }, Map.Sectors[1].AdjacentSectors);
             Assert.Equal(0, Map.Lines[2].RightSector);
             Assert.Equal(1, Map.Lines[2].LeftSector);
 
@@ -31,6 +32,43 @@ namespace DOOM.Tests
 
             Assert.Equal(new[] { "FLOOR", "NUKAGE1" }, Map.Floors.Select(f => f.Texture.Name).OrderBy(n => n));
             Assert.Contains("2 sectors split into 2 groups: 12 triangles.", Output);
+        }
+
+        [Fact]
+        public void FindsTheSectorAtAPoint()
+        {
+            Level Map = new Level(new Wad(new TestWad().Write()), "E1M1");
+
+            Assert.Same(Map.Sectors[0], Map.GetSectorAtPoint(new Point(64, 64)));
+            Assert.Same(Map.Sectors[1], Map.GetSectorAtPoint(new Point(160, 64)));
+            Assert.Null(Map.GetSectorAtPoint(new Point(300, 64)));
+        }
+
+        [Fact]
+        public void SplitsATriangleIntoOneStripARow()
+        {
+            Level Map = new Level(new Wad(new TestWad().Write()), "E1M1");
+
+            // The floor is given bottom first, so its Top corners are the row's lower Y.
+            Level.FloorTrapezium[] Floor = Map.Floors.Single(f => f.Texture.Name == "NUKAGE1").FloorTrapezia.Where(t => t.Height == 16).ToArray();
+            Assert.Equal(2, Floor.Length);
+            Assert.Equal(new[] { new PointF(128, 64), new PointF(256, 64), new PointF(128, 0), new PointF(128, 0) },
+                new[] { Floor[0].TopLeft, Floor[0].TopRight, Floor[0].BtmLeft, Floor[0].BtmRight });
+            Assert.Equal(new[] { new PointF(128, 128), new PointF(128, 128), new PointF(128, 64), new PointF(256, 64) },
+                new[] { Floor[1].TopLeft, Floor[1].TopRight, Floor[1].BtmLeft, Floor[1].BtmRight });
+            Assert.Equal(255, Floor[0].LightLevel);
+        }
+
+        [Theory]
+        [InlineData(4, -16, 0)]
+        [InlineData(4 | 8 | 16, 0, 112)]
+        public void PegsUpperAndLowerWalls(int Flags, int UpperOffset, int LowerOffset)
+        {
+            Level Map = new Level(new Wad(new TestWad(SharedLineFlags: Flags).Write()), "E1M1");
+
+            Level.Wall[] Walls = Map.Walls.Single(g => g.Texture.Name == "STARTAN").Walls;
+            Assert.Equal(UpperOffset, Walls.Single(w => w.Type == Level.Wall.WallType.Upper).TextureOffset.Y);
+            Assert.Equal(LowerOffset, Walls.Single(w => w.Type == Level.Wall.WallType.Lower).TextureOffset.Y);
         }
 
         [Fact]

@@ -1,3 +1,5 @@
+using System;
+using Microsoft.DirectX;
 using Xunit;
 
 namespace DOOM.Tests
@@ -19,6 +21,17 @@ namespace DOOM.Tests
             Assert.True(Rendered);
             Assert.Contains("2 sectors split into 2 groups: 12 triangles.", Output);
             Assert.EndsWith("Cleaning up.", Output.Trim());
+        }
+
+        [Fact]
+        public void PlacesThePlayerOnTheLastPlayer1Start()
+        {
+            Vector3 Position = new Vector3();
+            float View = 0;
+            Run.Main(Game => { Position = Game.PlayerPosition; View = Game.PlayerView; }, new TestWad().Write(), "E1M1");
+
+            Assert.Equal(new float[] { 64, 96, 0 }, new[] { Position.X, Position.Y, Position.Z });
+            Assert.Equal(Math.PI / 2, View, 5);
         }
     }
 }

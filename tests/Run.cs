@@ -76,6 +76,15 @@ namespace DOOM.Tests
             return Game;
         }
 
+        /// <summary>
+        /// Presses (Down) or releases the key on the viewer's window.
+        /// </summary>
+        public static void Key(DOOM Game, Keys Key, bool Down)
+        {
+            typeof(Control).GetMethod(Down ? "OnKeyDown" : "OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance)
+                .Invoke(Game, new object[] { new KeyEventArgs(Key) });
+        }
+
         public static object Field(object Owner, string Name)
         {
             return Owner.GetType().GetField(Name, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).GetValue(Owner);
