@@ -43,8 +43,8 @@ namespace DOOM.Tests
                 Closer.Interval = 100;
                 Closer.Tick += (Sender, E) =>
                 {
-                    DOOM Game = Application.OpenForms.OfType<DOOM>().FirstOrDefault();
-                    if (Game == null || !Game.Visible)
+                    DOOM Game = Application.OpenForms.OfType<DOOM>().LastOrDefault(f => f.Visible);
+                    if (Game == null)
                         return;
                     Closer.Stop();
                     WhileShown(Game);

@@ -48,17 +48,18 @@ namespace DOOM.Tests
             Game.PlayerPosition = new Vector3(64, 64, 0);
 
             double Most = HoldKeyOverAFrame(Game, Keys.Up);
-            Assert.Equal(64, Game.PlayerPosition.X, 3);
-            Assert.InRange(Game.PlayerPosition.Y - 64, 0.7 * 45, 0.7 * Most);
             Vector3 Released = Game.PlayerPosition;
+            Assert.Equal(64, Released.X, 3);
+            Assert.InRange(Released.Y - 64, 0.7 * 45, 0.7 * Most);
             Thread.Sleep(20);
             Game.Render();
-            Assert.Equal(Released.Y, Game.PlayerPosition.Y);
+            Assert.Equal(Released, Game.PlayerPosition);
 
             Most = HoldKeyOverAFrame(Game, Keys.Right);
             Assert.InRange(Game.PlayerView, 2 * 0.045, 2 * Most / 1000);
             Most = HoldKeyOverAFrame(Game, Keys.Z);
-            Assert.InRange(-Game.PlayerPosition.Z, 0.6 * 45, 0.6 * Most);
+            Vector3 Sunk = Game.PlayerPosition;
+            Assert.InRange(-Sunk.Z, 0.6 * 45, 0.6 * Most);
 
             string Output = Run.CapturingOutput(() => Run.Key(Game, Keys.Escape, true));
             Assert.Equal("Cleaning up.", Output.Trim());
