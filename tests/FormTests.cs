@@ -9,15 +9,6 @@ namespace DOOM.Tests
 {
     public class FormTests
     {
-        public static CustomVertex.PositionColoredTextured[] Vertices(object Animation)
-        {
-            VertexBuffer Buffer = (VertexBuffer)Run.Field(Animation, "Geometry");
-            int Count = 3 * (int)Run.Field(Animation, "GeometryCount");
-            CustomVertex.PositionColoredTextured[] Read = (CustomVertex.PositionColoredTextured[])Buffer.Lock(0, 0, 0).Read(typeof(CustomVertex.PositionColoredTextured), Count);
-            Buffer.Unlock();
-            return Read;
-        }
-
         [Fact]
         public void ShowsTheLevelWithItsSkyFloorsAndWalls()
         {
@@ -31,17 +22,17 @@ namespace DOOM.Tests
                 Assert.NotNull(Game.SkyTexture);
 
                 // STARTAN is opaque, the SLADRIP frames are not.
-                object Startan = ((IList)Run.Field(Game, "SolidWalls")).Cast<object>().Single();
-                object Sladrip = ((IList)Run.Field(Game, "TransparentWalls")).Cast<object>().Single();
+                object Startan = Run.SingleWalls(Game, "SolidWalls");
+                object Sladrip = Run.SingleWalls(Game, "TransparentWalls");
                 Assert.Equal(3, ((ICollection)Run.Field(Sladrip, "TextureList")).Count);
-                CustomVertex.PositionColoredTextured[] Wall = Vertices(Startan);
+                CustomVertex.PositionColoredTextured[] Wall = Run.Vertices(Startan);
                 Assert.Equal(6 * 6, Wall.Length);
                 Assert.Equal(new float[] { 0, 0, 128, 0, 0 }, new[] { Wall[0].X, Wall[0].Y, Wall[0].Z, Wall[0].Tu, Wall[0].Tv });
                 Assert.Equal(new float[] { 0, 128, 0, 16, 16 }, new[] { Wall[5].X, Wall[5].Y, Wall[5].Z, Wall[5].Tu, Wall[5].Tv });
                 Assert.Equal(0xA0A0A0, Wall[0].Color);
 
                 object[] Floors = (object[])Run.Field(Game, "Floors");
-                CustomVertex.PositionColoredTextured Floor = Floors.SelectMany(Vertices).First(v => v.Z == 16);
+                CustomVertex.PositionColoredTextured Floor = Floors.SelectMany(Run.Vertices).First(v => v.Z == 16);
                 Assert.Equal(new[] { Floor.X / 64, 1 - Floor.Y / 64 }, new[] { Floor.Tu, Floor.Tv });
                 Assert.Equal(0xFFFFFF, Floor.Color);
 

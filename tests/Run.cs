@@ -1,10 +1,12 @@
 using System;
+using System.Collections;
 using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
 using DOOM.Levels;
 using DOOM.WAD;
+using Microsoft.DirectX.Direct3D;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -83,6 +85,26 @@ namespace DOOM.Tests
         {
             typeof(Control).GetMethod(Down ? "OnKeyDown" : "OnKeyUp", BindingFlags.NonPublic | BindingFlags.Instance)
                 .Invoke(Game, new object[] { new KeyEventArgs(Key) });
+        }
+
+        /// <summary>
+        /// The viewer's one wall group in its list of solid or transparent walls.
+        /// </summary>
+        public static object SingleWalls(DOOM Game, string Walls)
+        {
+            return ((IList)Field(Game, Walls)).Cast<object>().Single();
+        }
+
+        /// <summary>
+        /// The vertices in a wall or floor group's buffer, read back through a lock.
+        /// </summary>
+        public static CustomVertex.PositionColoredTextured[] Vertices(object Animation)
+        {
+            VertexBuffer Buffer = (VertexBuffer)Field(Animation, "Geometry");
+            int Count = 3 * (int)Field(Animation, "GeometryCount");
+            CustomVertex.PositionColoredTextured[] Read = (CustomVertex.PositionColoredTextured[])Buffer.Lock(0, 0, 0).Read(typeof(CustomVertex.PositionColoredTextured), Count);
+            Buffer.Unlock();
+            return Read;
         }
 
         public static object Field(object Owner, string Name)

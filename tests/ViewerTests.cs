@@ -12,11 +12,6 @@ namespace DOOM.Tests
 {
     public class ViewerTests
     {
-        static object Single(DOOM Game, string Walls)
-        {
-            return ((IList)Run.Field(Game, Walls)).Cast<object>().Single();
-        }
-
         static object AnimatedFloor(DOOM Game)
         {
             return ((object[])Run.Field(Game, "Floors")).Single(f => ((ICollection)Run.Field(f, "TextureList")).Count == 3);
@@ -71,7 +66,7 @@ namespace DOOM.Tests
         public void AnimatesTexturesEachTickAndScrollsType48Walls()
         {
             DOOM Game = Run.Viewer(new TestWad(SlantedLineType: 48));
-            object Sladrip = Single(Game, "TransparentWalls");
+            object Sladrip = Run.SingleWalls(Game, "TransparentWalls");
             object Nukage = AnimatedFloor(Game);
 
             // The wall starts on its own frame, SLADRIP2; the floor on the group's first.
@@ -81,15 +76,15 @@ namespace DOOM.Tests
             Assert.True(Run.PumpUntil(() => Frame(Sladrip) != 2));
             Assert.Equal(new[] { 0, 2 }, new[] { Frame(Sladrip), Frame(Nukage) });
 
-            object Startan = Single(Game, "SolidWalls");
+            object Startan = Run.SingleWalls(Game, "SolidWalls");
             int Scrolling = ((int[])Run.Field(Startan, "ScrollingWallOffsets")).Single();
             Stopwatch Elapsed = Stopwatch.StartNew();
             Game.UpdateEnvironment();
-            CustomVertex.PositionColoredTextured[] Before = FormTests.Vertices(Startan);
+            CustomVertex.PositionColoredTextured[] Before = Run.Vertices(Startan);
             Thread.Sleep(100);
             Game.UpdateEnvironment();
             double Most = Elapsed.Elapsed.TotalMilliseconds;
-            CustomVertex.PositionColoredTextured[] After = FormTests.Vertices(Startan);
+            CustomVertex.PositionColoredTextured[] After = Run.Vertices(Startan);
 
             for (int i = 0; i < After.Length; i++)
                 if (i >= Scrolling && i < Scrolling + 6)
@@ -110,7 +105,7 @@ namespace DOOM.Tests
         {
             DOOM Game = Run.Viewer(new TestWad(TriangleSectorType: Type));
             object Nukage = AnimatedFloor(Game);
-            Func<int[]> Colours = () => FormTests.Vertices(Nukage).Select(v => v.Color).Distinct().ToArray();
+            Func<int[]> Colours = () => Run.Vertices(Nukage).Select(v => v.Color).Distinct().ToArray();
 
             Assert.True(Run.PumpUntil(() => Colours().SequenceEqual(new[] { 0xA0A0A0 })));
             Assert.True(Run.PumpUntil(() => Colours().SequenceEqual(new[] { 0xFFFFFF })));
