@@ -81,7 +81,7 @@ namespace DOOM
                         }
                     }
                 }
-                // The player is kept until the frame loop ends, since its timer calls back into it.
+                // The player is stopped when the frame loop ends, since its timer calls back into it.
                 // A song that MusPlayer refuses only prints its message, as a failing device does.
                 MusPlayer musPlayer = null;
                 if (song != null && midiDevice != null)
@@ -119,7 +119,10 @@ namespace DOOM
                     // which ends the loop.
                     Application.DoEvents();
                 }
-                GC.KeepAlive(musPlayer);
+                if (musPlayer != null)
+                {
+                    musPlayer.Stop();
+                }
             }
         }
     }

@@ -54,6 +54,17 @@ namespace DOOM.Tests
         }
 
         [Fact]
+        public void StopsTheSongWhenTheViewerCloses()
+        {
+            string MidiPath = Path.GetTempFileName();
+            // A key press and its release, each followed by a delay of 50 ms, looping.
+            PlayLevel(MidiPath, 12, Song("D_E1M1", TestWad.Mus(0x90, 0x80 | 60, 100, 7, 0x80, 60, 7)));
+            long Played = new FileInfo(MidiPath).Length;
+            System.Threading.Thread.Sleep(500);
+            Assert.Equal(Played, new FileInfo(MidiPath).Length);
+        }
+
+        [Fact]
         public void RunsOnWithoutMusicWhenTheDeviceOrTheSongFails()
         {
             string Output = PlayLevel("/nonexistent/midi", 0, Song("D_E1M1", Score));

@@ -28,6 +28,9 @@ namespace DOOM.Music
 		private byte[] MusFile;
 		private int[] ChannelVolumes = {127, 127, 127, 127, 127, 127, 127, 127, 127, 127, 127, 127, 127, 127, 127, 127};
 		private uint TimerResolution;
+		private int TimerId;
+		private bool Stopped;
+		private readonly object TimerLock = new object();
 		public readonly int[] Instruments;
 
 		delegate void TimerCallback(uint wTimerId, uint msg, int dwUser, int dw1, int dw2);
@@ -47,6 +50,8 @@ namespace DOOM.Music
 		private static extern int timeEndPeriod(uint uPeriod);
 		[DllImport("winmm.dll")]
 		private static extern int timeSetEvent(uint uDelay, uint uResolution, TimerCallback lpFunction, int dwUser, int uFlags);
+		[DllImport("winmm.dll")]
+		private static extern int timeKillEvent(int uTimerId);
 
 		public readonly int ScoreLength = -1;
 		public readonly int ScoreStart = -1;
@@ -260,7 +265,26 @@ namespace DOOM.Music
 			}
 
 			// Delay is in ticks of 1/140 second, converted to milliseconds
-			timeSetEvent((uint) ((TimeDelay * 1000.0) / 140.0), TimerResolution, MidiCallback, 0, 0);
+			lock (TimerLock)
+			{
+				if (!Stopped)
+				{
+					TimerId = timeSetEvent((uint) ((TimeDelay * 1000.0) / 140.0), TimerResolution, MidiCallback, 0, 0);
+				}
+			}
+		}
+
+		/// <summary>
+		/// Cancels the pending timer, so no more of the score is played, and ends the timer period.
+		/// </summary>
+		public void Stop()
+		{
+			lock (TimerLock)
+			{
+				Stopped = true;
+				timeKillEvent(TimerId);
+				timeEndPeriod(TimerResolution);
+			}
 		}
 
 		private byte FetchByte()

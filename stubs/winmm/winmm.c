@@ -4,8 +4,8 @@
  *
  * The MIDI device is a raw MIDI byte stream, as a Linux MIDI port is: the file named by the
  * environment variable WINMM_MIDI_OUT, or nowhere when it is unset. Timer callbacks run on one
- * thread of this library's own that lives as long as the process, so the runtime it calls into
- * never sees it end.
+ * thread of this library's own, which ends once no timer is pending, so the runtime it calls into
+ * has no thread of it to wait for at exit.
  */
 #include <pthread.h>
 #include <stdio.h>
@@ -18,6 +18,7 @@
 #define MMSYSERR_ALLOCATED 4
 #define MMSYSERR_INVALHANDLE 5
 #define MMSYSERR_NOMEM 7
+#define MMSYSERR_INVALPARAM 11
 #define MIDIERR_NODEVICE 68
 #define TIMERR_NOERROR 0
 
@@ -145,8 +146,8 @@ typedef struct TimerEvent
 
 static pthread_mutex_t TimerLock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_cond_t TimerChanged;
-static pthread_t TimerThread;
-static int TimerThreadStarted;
+static int TimerChangedReady;
+static int TimerThreadRunning;
 static TimerEvent *Pending;
 static unsigned int LastTimerID;
 
@@ -155,24 +156,21 @@ static int Earlier(const struct timespec *A, const struct timespec *B)
     return A->tv_sec < B->tv_sec || (A->tv_sec == B->tv_sec && A->tv_nsec < B->tv_nsec);
 }
 
-/* Runs the events in order of their due times, one at a time, outside the lock. */
+/* Runs the events in order of their due times, one at a time, outside the lock, and ends when
+ * none is left. */
 static void *RunTimers(void *Unused)
 {
     pthread_mutex_lock(&TimerLock);
-    for (;;)
+    while (Pending != NULL)
     {
         struct timespec Now;
         TimerEvent *Event;
 
-        if (Pending == NULL)
-        {
-            pthread_cond_wait(&TimerChanged, &TimerLock);
-            continue;
-        }
         clock_gettime(CLOCK_MONOTONIC, &Now);
         if (Earlier(&Now, &Pending->Due))
         {
-            pthread_cond_timedwait(&TimerChanged, &TimerLock, &Pending->Due);
+            struct timespec Due = Pending->Due;
+            pthread_cond_timedwait(&TimerChanged, &TimerLock, &Due);
             continue;
         }
         Event = Pending;
@@ -182,6 +180,8 @@ static void *RunTimers(void *Unused)
         free(Event);
         pthread_mutex_lock(&TimerLock);
     }
+    TimerThreadRunning = 0;
+    pthread_mutex_unlock(&TimerLock);
     return NULL;
 }
 
@@ -206,19 +206,25 @@ unsigned int timeSetEvent(unsigned int uDelay, unsigned int uResolution, TIMECAL
     Event->User = dwUser;
 
     pthread_mutex_lock(&TimerLock);
-    if (!TimerThreadStarted)
+    if (!TimerChangedReady)
     {
         pthread_condattr_t Attributes;
         pthread_condattr_init(&Attributes);
         pthread_condattr_setclock(&Attributes, CLOCK_MONOTONIC);
         pthread_cond_init(&TimerChanged, &Attributes);
+        TimerChangedReady = 1;
+    }
+    if (!TimerThreadRunning)
+    {
+        pthread_t TimerThread;
         if (pthread_create(&TimerThread, NULL, RunTimers, NULL) != 0)
         {
             pthread_mutex_unlock(&TimerLock);
             free(Event);
             return 0;
         }
-        TimerThreadStarted = 1;
+        pthread_detach(TimerThread);
+        TimerThreadRunning = 1;
     }
     ID = Event->ID = ++LastTimerID;
     for (Place = &Pending; *Place != NULL && !Earlier(&Event->Due, &(*Place)->Due); Place = &(*Place)->Next)
@@ -228,4 +234,26 @@ unsigned int timeSetEvent(unsigned int uDelay, unsigned int uResolution, TIMECAL
     pthread_cond_signal(&TimerChanged);
     pthread_mutex_unlock(&TimerLock);
     return ID;
+}
+
+/* Drops the pending timer with the ID given; one whose callback already runs is not waited for. */
+int timeKillEvent(unsigned int uTimerID)
+{
+    TimerEvent **Place;
+    TimerEvent *Event;
+
+    pthread_mutex_lock(&TimerLock);
+    for (Place = &Pending; *Place != NULL && (*Place)->ID != uTimerID; Place = &(*Place)->Next)
+        ;
+    if (*Place == NULL)
+    {
+        pthread_mutex_unlock(&TimerLock);
+        return MMSYSERR_INVALPARAM;
+    }
+    Event = *Place;
+    *Place = Event->Next;
+    free(Event);
+    pthread_cond_signal(&TimerChanged);
+    pthread_mutex_unlock(&TimerLock);
+    return TIMERR_NOERROR;
 }
