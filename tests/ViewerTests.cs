@@ -1,6 +1,5 @@
 using System;
 using System.Collections;
-using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using System.Windows.Forms;
@@ -27,13 +26,13 @@ namespace DOOM.Tests
         /// </summary>
         static double HoldKeyOverAFrame(DOOM Game, Keys Key)
         {
-            Stopwatch Frame = Stopwatch.StartNew();
+            DateTime Start = DateTime.Now;
             Game.Render();
             Run.Key(Game, Key, true);
             Thread.Sleep(50);
             Game.Render();
             Run.Key(Game, Key, false);
-            return Frame.Elapsed.TotalMilliseconds;
+            return (DateTime.Now - Start).TotalMilliseconds;
         }
 
         [Fact]
@@ -78,12 +77,12 @@ namespace DOOM.Tests
 
             object Startan = Run.SingleWalls(Game, "SolidWalls");
             int Scrolling = ((int[])Run.Field(Startan, "ScrollingWallOffsets")).Single();
-            Stopwatch Elapsed = Stopwatch.StartNew();
+            DateTime Start = DateTime.Now;
             Game.UpdateEnvironment();
             CustomVertex.PositionColoredTextured[] Before = Run.Vertices(Startan);
             Thread.Sleep(100);
             Game.UpdateEnvironment();
-            double Most = Elapsed.Elapsed.TotalMilliseconds;
+            double Most = (DateTime.Now - Start).TotalMilliseconds;
             CustomVertex.PositionColoredTextured[] After = Run.Vertices(Startan);
 
             for (int i = 0; i < After.Length; i++)
