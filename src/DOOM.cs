@@ -1009,12 +1009,10 @@ namespace DOOM
             {
                 WorkingThing w = new WorkingThing();
                 w.Visible = false;
-                // Things without a sprite name stay invisible with TextureIndex -1, and DrawThings
-                // skips them.
+                // Things without a sprite name, or whose sprite no graphic lump's name starts
+                // with, stay invisible with TextureIndex -1, and DrawThings skips them.
                 if (!string.IsNullOrEmpty(n.SpriteName))
                 {
-                    w.Visible = true;
-
                     object i = SpriteTextureFileSectionHash[n.SpriteName];
                     if (i == null)
                     {
@@ -1038,6 +1036,7 @@ namespace DOOM
                     }
                     else
                         w.TextureIndex = (int)i;
+                    w.Visible = w.TextureIndex != -1;
                 }
                                 
                 w.Location = new Vector3(n.Position.X, n.Position.Y, 0);

@@ -50,9 +50,10 @@ namespace DOOM.Tests
         {
             using (DOOM Game = Run.Viewer(new TestWad()))
             {
-                // Two player starts, two imps, a teleport landing and a tall green firestick.
-                Assert.Equal(new[] { true, true, true, true, false, true }, Game.WorkingThings.Select(t => t.Visible));
-                Assert.Equal(new[] { 0, 1, 0, 1, -1, 2 }, Game.WorkingThings.Select(t => t.TextureIndex));
+                // Two player starts, two imps, a teleport landing, a tall green firestick and a
+                // former human, whose sprite the WAD lacks.
+                Assert.Equal(new[] { true, true, true, true, false, true, false }, Game.WorkingThings.Select(t => t.Visible));
+                Assert.Equal(new[] { 0, 1, 0, 1, -1, 2, -1 }, Game.WorkingThings.Select(t => t.TextureIndex));
                 Assert.Equal(3, Game.SpriteTextures.Count);
 
                 // Each frame draws the visible things, the firestick last.

@@ -16,7 +16,7 @@ namespace DOOM.Tests
     /// given. They share the two-sided line 2, whose side in the room has upper and lower walls
     /// and the flags given; line 5 has the line type given. Things: Player1Start at (32,32)
     /// facing 0, an imp at (96,32), Player1Start at (64,96) facing 180, an imp at (96,96), a
-    /// teleport landing and a tall green firestick.
+    /// teleport landing, a tall green firestick and a former human with no sprite lump.
     /// </summary>
     class TestWad
     {
@@ -39,7 +39,7 @@ namespace DOOM.Tests
             Add(LevelName);
             Add("THINGS",
                 Thing(32, 32, 0, 1), Thing(96, 32, 0, 3001), Thing(64, 96, 180, 1),
-                Thing(96, 96, 0, 3001), Thing(16, 16, 0, 14), Thing(112, 16, 0, 45));
+                Thing(96, 96, 0, 3001), Thing(16, 16, 0, 14), Thing(112, 16, 0, 45), Thing(48, 112, 0, 3004));
             // Lines 0, 1 and 3 close the room; 2 is shared; 4 and 5 close the triangle.
             Add("LINEDEFS",
                 Line(0, 1, 1, 0, 0, -1), Line(1, 2, 1, 0, 1, -1), Line(2, 3, SharedLineFlags, 0, 2, 3),
