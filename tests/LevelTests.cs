@@ -29,6 +29,9 @@ namespace DOOM.Tests
             Level.Wall Lower = Startan.Single(w => w.Type == Level.Wall.WallType.Lower);
             Assert.Equal(new[] { 0, 16 }, new[] { Lower.Floor, Lower.Ceiling });
             Assert.Equal(Map.Sectors[1], Map.Walls.Single(g => g.Texture.Name == "SLADRIP2").Walls.Single().Sector);
+            // A left side's wall belongs to the sector on the left, and takes its light.
+            Level.Wall Left = new Level(new Wad(new TestWad(SharedLeftMiddle: "SLADRIP1").Write()), "E1M1").Walls.Single(g => g.Texture.Name == "SLADRIP1").Walls.Single();
+            Assert.Equal(new[] { 1, 255 }, new[] { Left.Sector.ID, Left.LightLevel });
 
             Assert.Equal(new[] { "FLOOR", "NUKAGE1" }, Map.Floors.Select(f => f.Texture.Name).OrderBy(n => n));
             Assert.Contains("2 sectors split into 2 groups: 12 triangles.", Output);

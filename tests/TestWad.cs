@@ -14,16 +14,17 @@ namespace DOOM.Tests
     /// The map holds a square room, sector 0 (0,0)-(128,128), light 160, and east of it a
     /// triangle, sector 1, through (256,64), with floor 16, ceiling 112, light 255 and the type
     /// given. They share the two-sided line 2, whose side in the room has upper and lower walls
-    /// and the flags given; line 5 has the line type given. Things: Player1Start at (32,32)
-    /// facing 0, an imp at (96,32), Player1Start at (64,96) facing 180, an imp at (96,96), a
-    /// teleport landing, a tall green firestick and a former human with no sprite lump.
+    /// and the flags given, and whose side in the triangle has the middle texture given; line 5
+    /// has the line type given. Things: Player1Start at (32,32) facing 0, an imp at (96,32),
+    /// Player1Start at (64,96) facing 180, an imp at (96,96), a teleport landing, a tall green
+    /// firestick and a former human with no sprite lump.
     /// </summary>
     class TestWad
     {
         public readonly List<KeyValuePair<string, byte[]>> Lumps = new List<KeyValuePair<string, byte[]>>();
         public string Header = "IWAD";
 
-        public TestWad(int TriangleSectorType = 0, int SharedLineFlags = 4, int SlantedLineType = 0, string LevelName = "E1M1", string SkyName = "SKY1")
+        public TestWad(int TriangleSectorType = 0, int SharedLineFlags = 4, int SlantedLineType = 0, string SharedLeftMiddle = "-", string LevelName = "E1M1", string SkyName = "SKY1")
         {
             byte[] Palette = new byte[768];
             for (int i = 0; i < Palette.Length; i++)
@@ -46,7 +47,7 @@ namespace DOOM.Tests
                 Line(3, 0, 1, 0, 4, -1), Line(2, 4, 1, 0, 5, -1), Line(4, 3, 1, SlantedLineType, 6, -1));
             Add("SIDEDEFS",
                 Side(0, "-", "-", "STARTAN"), Side(0, "-", "-", "STARTAN"), Side(0, "STARTAN", "STARTAN", "-"),
-                Side(1, "-", "-", "-"), Side(0, "-", "-", "STARTAN"), Side(1, "-", "-", "SLADRIP2"),
+                Side(1, "-", "-", SharedLeftMiddle), Side(0, "-", "-", "STARTAN"), Side(1, "-", "-", "SLADRIP2"),
                 Side(1, "-", "-", "STARTAN"));
             Add("VERTEXES", Short(0), Short(0), Short(0), Short(128), Short(128), Short(128), Short(128), Short(0), Short(256), Short(64));
             Add("SEGS",

@@ -425,8 +425,9 @@ namespace DOOM.Levels
 
                 if (Line.RightSide != -1)
                     AddSideAsWall(Sides[Line.RightSide], ref AllWalls, SectorOnRight, SectorOnLeft, Line, false);
+                // AddSideAsWall swaps the sectors of a left side, so they are given as for the right.
                 if (Line.LeftSide != -1)
-                    AddSideAsWall(Sides[Line.LeftSide], ref AllWalls, SectorOnLeft, SectorOnRight, Line, true);
+                    AddSideAsWall(Sides[Line.LeftSide], ref AllWalls, SectorOnRight, SectorOnLeft, Line, true);
             }
 
             List<TextureWallGroup> ValidWalls = new List<TextureWallGroup>();
