@@ -45,6 +45,8 @@ namespace DOOM.Tests
             Assert.Same(Map.Sectors[0], Map.GetSectorAtPoint(new Point(64, 64)));
             Assert.Same(Map.Sectors[1], Map.GetSectorAtPoint(new Point(160, 64)));
             Assert.Null(Map.GetSectorAtPoint(new Point(300, 64)));
+            // West of the room, outside the triangle's shared edge, which is the left side of line 2.
+            Assert.Null(Map.GetSectorAtPoint(new Point(-50, 64)));
         }
 
         [Fact]

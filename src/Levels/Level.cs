@@ -281,15 +281,7 @@ namespace DOOM.Levels
                 {
                     Vector2 VR = new Vector2(this.Vertices[Segment.StartVertex].X, this.Vertices[Segment.StartVertex].Y) - new Vector2(Pt.X, Pt.Y);
                     Vector2 VL = new Vector2(this.Vertices[Segment.EndVertex].X, this.Vertices[Segment.EndVertex].Y) - new Vector2(Pt.X, Pt.Y);
-                    // Segments that run against their line are swapped back so that every edge is
-                    // tested with the same winding.
-                    if (Segment.OppositeDirectionToLine)
-                    {
-                        Vector2 t = VR;
-                        VR = VL;
-                        VL = t;
-                    }
-
+                    // Each segment runs with its own sector on its right.
                     float dir = Vector2.Ccw(VR, VL);
                     if (dir > 0) { Contained = false; break; }
                 }

@@ -1763,7 +1763,8 @@ namespace DOOM.WAD
                     if (ContainedLineDefs.Contains(AllLineDefs[Segment.Line]))
                     {
                         var Lin = AllLineDefs[Segment.Line];
-                        if (Lin.RightSector == ID)
+                        // A segment that runs against its line lies on the line's left side.
+                        if ((Segment.OppositeDirectionToLine ? Lin.LeftSector : Lin.RightSector) == ID)
                             ContainedSegments.Add(Segment);
                     }
             }
