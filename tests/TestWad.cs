@@ -17,7 +17,7 @@ namespace DOOM.Tests
     /// and the flags given, and whose side in the triangle has the middle texture given; line 5
     /// has the line type given. Things: Player1Start at (32,32) facing 0, an imp at (96,32),
     /// Player1Start at (64,96) facing 180, an imp at (96,96), a teleport landing, a tall green
-    /// firestick and a former human with no sprite lump.
+    /// firestick, whose sprite's offsets are negative, and a former human with no sprite lump.
     /// </summary>
     class TestWad
     {
@@ -35,7 +35,7 @@ namespace DOOM.Tests
             Add("WALL", Patch());
             Add("PLAYA1", Patch());
             Add("TROOA1", Patch());
-            Add("TGRNA0", Patch());
+            Add("TGRNA0", Patch(-4, -8));
 
             Add(LevelName);
             Add("THINGS",
@@ -124,10 +124,10 @@ namespace DOOM.Tests
             return Bytes;
         }
 
-        static byte[] Patch()
+        static byte[] Patch(int X = 4, int Y = 8)
         {
             List<byte> Data = new List<byte>();
-            Data.AddRange(Short(8).Concat(Short(8)).Concat(Short(4)).Concat(Short(8)));
+            Data.AddRange(Short(8).Concat(Short(8)).Concat(Short(X)).Concat(Short(Y)));
             for (int Column = 0; Column < 8; Column++)
                 Data.AddRange(Int(8 + 32 + Column * 13));
             for (int Column = 0; Column < 8; Column++)

@@ -19,6 +19,7 @@ namespace DOOM.Tests
             Wad.Lump Sprite = WadFile.Lumps[(int)WadFile.LumpIndex["TROOA1"]];
             Assert.Equal(Wad.LumpType.Graphic, Sprite.Type);
             Assert.Equal(new Point(4, 8), ((Wad.Graphic)Sprite.DecodedData).Origin);
+            Assert.Equal(new Point(-4, -8), ((Wad.Graphic)WadFile.Lumps[(int)WadFile.LumpIndex["TGRNA0"]].DecodedData).Origin);
             Wad.Lump Flat = WadFile.Lumps[(int)WadFile.LumpIndex["NUKAGE2"]];
             Assert.Equal(Wad.LumpType.Flat, Flat.Type);
             Assert.Equal(Color.FromArgb(50, 50, 50).ToArgb(), ((Bitmap)Flat.DecodedData).GetPixel(63, 63).ToArgb());

@@ -1971,8 +1971,8 @@ namespace DOOM.WAD
 
             int Width = DecodeGraphic.Data[0] + (DecodeGraphic.Data[1] * 0x100);
             int Height = DecodeGraphic.Data[2] + (DecodeGraphic.Data[3] * 0x100);
-            var Origin = new Point(DecodeGraphic.Data[4] + (DecodeGraphic.Data[5] * 0x100),
-                 DecodeGraphic.Data[6] + (DecodeGraphic.Data[7] * 0x100));
+            var Origin = new Point(FixSignedShort(DecodeGraphic.Data[4] + (DecodeGraphic.Data[5] * 0x100)),
+                 FixSignedShort(DecodeGraphic.Data[6] + (DecodeGraphic.Data[7] * 0x100)));
 
             Bitmap Graphic = new Bitmap(Width, Height, PixelFormat.Format32bppArgb);
 
