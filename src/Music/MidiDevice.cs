@@ -96,12 +96,16 @@ namespace DOOM.Music
 			}
 		}
 
+		/// <summary>
+		/// A failure is only printed: an exception thrown on the finalizer thread would end the
+		/// process.
+		/// </summary>
 		~MidiDevice()
 		{
 			MidiError porterr = midiOutClose(MidiHandle);
 			if (porterr != MidiError.MMSYSERR_NOERROR)
 			{
-				throw new Exception("Closing MIDI device failed with error " + porterr.ToString());
+				Console.WriteLine("Closing MIDI device failed with error " + porterr.ToString());
 			}
 		}
 
