@@ -17,7 +17,7 @@ namespace DOOM.Music
 			PitchWheel = 0x20,
 			SystemEvent = 0x30,
 			ChangeController = 0x40,
-			ScoreEnd = 0xC0,
+			ScoreEnd = 0x60,
 		}
 
 		private const int TIMERR_NOERROR = 0;

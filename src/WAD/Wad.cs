@@ -297,11 +297,13 @@ namespace DOOM.WAD
             /// <param name="End"></param>
             /// <param name="Right"></param>
             /// <param name="Left"></param>
-            public BspNode(int ID, Point Start, Point End, int Right, int Left)
+            public BspNode(int ID, Point Start, Point End, int Right, int Left, Rectangle RightBoundingBox, Rectangle LeftBoundingBox)
             {
                 this.ID = ID;
                 this.Start = Start;
                 this.End = End;
+                this.RightBoundingBox = RightBoundingBox;
+                this.LeftBoundingBox = LeftBoundingBox;
 
                 if ((Right & 0x8000) == 0) RightNode = Right;
                 else RightSubSector = Right & 0x7FFF;
@@ -1462,6 +1464,7 @@ namespace DOOM.WAD
                         Graphic G = (Graphic)Parent.Lumps[Parent.PatchIndices[Item.PatchIndex]].DecodedData;
                         T.DrawImage(G.Image, Item.Position);
                     }
+                    T.Dispose();
 
                     _Texture = Texture;
                     return _Texture;
@@ -1947,8 +1950,13 @@ namespace DOOM.WAD
                     Start.Y + FixSignedShort(NodesFile.Data[Offset + 0x06] + (NodesFile.Data[Offset + 0x07] * 0x100)));
                 int Right = NodesFile.Data[Offset + 0x18] + (NodesFile.Data[Offset + 0x19] * 0x100);
                 int Left = NodesFile.Data[Offset + 0x1A] + (NodesFile.Data[Offset + 0x1B] * 0x100);
+                // Each box is its top, bottom, left and right edge.
+                int[] Box = new int[8];
+                for (int i = 0; i < 8; i++)
+                    Box[i] = FixSignedShort(NodesFile.Data[Offset + 0x08 + (i * 2)] + (NodesFile.Data[Offset + 0x09 + (i * 2)] * 0x100));
 
-                Nodes[Offset / 28] = new BspNode(Offset / 28, Start, End, Right, Left);
+                Nodes[Offset / 28] = new BspNode(Offset / 28, Start, End, Right, Left,
+                    Rectangle.FromLTRB(Box[2], Box[1], Box[3], Box[0]), Rectangle.FromLTRB(Box[6], Box[5], Box[7], Box[4]));
             }
 
             return Nodes;
