@@ -417,9 +417,8 @@ namespace DOOM.Levels
 
                 if (Line.RightSide != -1)
                     AddSideAsWall(Sides[Line.RightSide], ref AllWalls, SectorOnRight, SectorOnLeft, Line, false);
-                // AddSideAsWall swaps the sectors of a left side, so they are given as for the right.
                 if (Line.LeftSide != -1)
-                    AddSideAsWall(Sides[Line.LeftSide], ref AllWalls, SectorOnRight, SectorOnLeft, Line, true);
+                    AddSideAsWall(Sides[Line.LeftSide], ref AllWalls, SectorOnLeft, SectorOnRight, Line, true);
             }
 
             List<TextureWallGroup> ValidWalls = new List<TextureWallGroup>();
@@ -439,12 +438,6 @@ namespace DOOM.Levels
             // sector it belongs to.
             if (!OnLeft) { A = this.Vertices[LineSideIsPartOf.StartVertex]; B = this.Vertices[LineSideIsPartOf.EndVertex]; }
             else { A = this.Vertices[LineSideIsPartOf.EndVertex]; B = this.Vertices[LineSideIsPartOf.StartVertex]; }
-            if (OnLeft)
-            {//Swap sectors so that the calculations are done regarding the correct side of the wall.
-                Wad.Sector c = Adjacent;
-                Adjacent = SectorSideSurrounds;
-                SectorSideSurrounds = c;
-            }
             int MaximumCeilingHeight = Math.Max(SectorSideSurrounds.CeilingHeight, Adjacent.CeilingHeight);
             int BottomCeilingHeight = Math.Min(SectorSideSurrounds.CeilingHeight, Adjacent.CeilingHeight);
             int MaximumFloorHeight = Math.Max(SectorSideSurrounds.FloorHeight, Adjacent.FloorHeight);
