@@ -1704,7 +1704,7 @@ namespace DOOM.WAD
             /// <summary>
             /// Name of the ceiling flat; "F_SKY1" when the ceiling is the sky.
             /// </summary>
-            public readonly string SkyTextureName;
+            public readonly string CeilingTextureName;
 
             /// <summary>
             /// Name of the floor flat
@@ -1735,7 +1735,7 @@ namespace DOOM.WAD
                 this.Tag = Tag;
                 this.SkyCeiling = SkyCeiling;
                 this.SkyFloor = SkyFloor;
-                this.SkyTextureName = CeilingTextureName;
+                this.CeilingTextureName = CeilingTextureName;
                 this.FloorTextureName = FloorTextureName;
             }
 
@@ -1904,7 +1904,7 @@ namespace DOOM.WAD
                 Segments[Offset / 12] = new Segment
                     (SegFile.Data[Offset + 0x00] + (SegFile.Data[Offset + 0x01] * 0x100),
                     SegFile.Data[Offset + 0x02] + (SegFile.Data[Offset + 0x03] * 0x100),
-                    FixSignedShort((UInt16)(SegFile.Data[Offset + 0x04] + (SegFile.Data[Offset + 0x05] * 0x100))),
+                    FixSignedShort(SegFile.Data[Offset + 0x04] + (SegFile.Data[Offset + 0x05] * 0x100)),
                     SegFile.Data[Offset + 0x06] + (SegFile.Data[Offset + 0x07] * 0x100),
                     SegFile.Data[Offset + 0x08] + (SegFile.Data[Offset + 0x09] * 0x100) != 0,
                     SegFile.Data[Offset + 0x0A] + (SegFile.Data[Offset + 0x0B] * 0x100));
@@ -1967,7 +1967,7 @@ namespace DOOM.WAD
         /// </summary>
         /// <param name="Lump"></param>
         /// <returns></returns>
-        public unsafe static Graphic DecodeGraphic(Lump DecodeGraphic)
+        public unsafe static Graphic DecodeGraphic(Lump GraphicFile)
         {
             /*
              Doom graphics are stored column by column. The header holds the width, height
@@ -1977,12 +1977,12 @@ namespace DOOM.WAD
              A top delta of 0xFF ends the column.
              */
 
-            int Width = DecodeGraphic.Data[0] + (DecodeGraphic.Data[1] * 0x100);
-            int Height = DecodeGraphic.Data[2] + (DecodeGraphic.Data[3] * 0x100);
-            var Origin = new Point(FixSignedShort(DecodeGraphic.Data[4] + (DecodeGraphic.Data[5] * 0x100)),
-                 FixSignedShort(DecodeGraphic.Data[6] + (DecodeGraphic.Data[7] * 0x100)));
+            int Width = GraphicFile.Data[0] + (GraphicFile.Data[1] * 0x100);
+            int Height = GraphicFile.Data[2] + (GraphicFile.Data[3] * 0x100);
+            var Origin = new Point(FixSignedShort(GraphicFile.Data[4] + (GraphicFile.Data[5] * 0x100)),
+                 FixSignedShort(GraphicFile.Data[6] + (GraphicFile.Data[7] * 0x100)));
 
-            Bitmap Graphic = new Bitmap(Width, Height, PixelFormat.Format32bppArgb);
+            Bitmap Image = new Bitmap(Width, Height, PixelFormat.Format32bppArgb);
 
             var Compression = false;
             var RepeatLoopEnd = true;
@@ -1990,7 +1990,7 @@ namespace DOOM.WAD
             while (RepeatLoopEnd)
             {
                 // Start at a zero coordinate and work through the entire graphic - lock pixels in a fixed state
-                var Data = Graphic.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
+                var Data = Image.LockBits(new Rectangle(0, 0, Width, Height), ImageLockMode.WriteOnly, PixelFormat.Format32bppArgb);
 
                 RepeatLoopEnd = false;
 
@@ -2002,7 +2002,7 @@ namespace DOOM.WAD
                 int* PtrBoundLow = PtrCurrentPixel;
                 int* PtrBoundHigh = PtrCurrentPixel + ((Data.Stride * Data.Height) >> 2);
 
-                int PtrHWCanvas = 0;
+                int CanvasColumn = 0;
 
                 for (int Column = 0; Column < Width; Column++)
                 {
@@ -2010,38 +2010,38 @@ namespace DOOM.WAD
                     // Column offsets are four bytes each, or two bytes each on the retry pass
                     if (Compression)
                     {
-                        Offset = DecodeGraphic.Data[8 + (Column * 2)] + (DecodeGraphic.Data[8 + (Column * 2) + 1] * 0x100);
+                        Offset = GraphicFile.Data[8 + (Column * 2)] + (GraphicFile.Data[8 + (Column * 2) + 1] * 0x100);
                     }
                     else
                     {
-                        Offset = DecodeGraphic.Data[8 + (Column * 4)] + (DecodeGraphic.Data[8 + (Column * 4) + 1] * 0x100)
-                            + (DecodeGraphic.Data[8 + (Column * 4) + 2] * 0x10000) + (DecodeGraphic.Data[8 + (Column * 4) + 3] * 0x1000000);
+                        Offset = GraphicFile.Data[8 + (Column * 4)] + (GraphicFile.Data[8 + (Column * 4) + 1] * 0x100)
+                            + (GraphicFile.Data[8 + (Column * 4) + 2] * 0x10000) + (GraphicFile.Data[8 + (Column * 4) + 3] * 0x1000000);
                     }
 
                     int TopDelta, RunCount;
 
                     do
                     {
-                        if (Offset < 0 || Offset >= DecodeGraphic.Data.Length) { RepeatLoopEnd = true; break; }
+                        if (Offset < 0 || Offset >= GraphicFile.Data.Length) { RepeatLoopEnd = true; break; }
 
-                        TopDelta = DecodeGraphic.Data[Offset++];
+                        TopDelta = GraphicFile.Data[Offset++];
 
-                        if (TopDelta == 0xFF) { PtrHWCanvas++; PtrCurrentPixel = PtrBitmap + PtrHWCanvas; break; }
+                        if (TopDelta == 0xFF) { CanvasColumn++; PtrCurrentPixel = PtrBitmap + CanvasColumn; break; }
 
-                        PtrCurrentPixel = (PtrBitmap + (TopDelta * Width)) + PtrHWCanvas;
-                        if (Offset > DecodeGraphic.Data.Length || Offset < 0) break;
-                        RunCount = DecodeGraphic.Data[Offset++];
+                        PtrCurrentPixel = (PtrBitmap + (TopDelta * Width)) + CanvasColumn;
+                        if (Offset > GraphicFile.Data.Length || Offset < 0) break;
+                        RunCount = GraphicFile.Data[Offset++];
                         if (!Compression) Offset++;
 
 
                         for (int i = 0; i < RunCount;i++ )
                         {
                             // Only print to image output if we're not clipping an edge.
-                            if (Offset > DecodeGraphic.Data.Length || Offset < 0) break;
+                            if (Offset > GraphicFile.Data.Length || Offset < 0) break;
                             // Decode RGB colour
                             if (PtrCurrentPixel >= PtrBoundLow && PtrCurrentPixel < PtrBoundHigh)
                             {
-                                int Value = DecodeGraphic.Parent.Palettes[0].Colours[DecodeGraphic.Data[Offset++]].ToArgb();
+                                int Value = GraphicFile.Parent.Palettes[0].Colours[GraphicFile.Data[Offset++]].ToArgb();
                                 *PtrCurrentPixel = Value;
                                 PtrCurrentPixel += Width;
                             }
@@ -2055,7 +2055,7 @@ namespace DOOM.WAD
                 }
 
                 // Close image output
-                Graphic.UnlockBits(Data);
+                Image.UnlockBits(Data);
 
                 // Give up if the retry with two-byte column offsets also failed
                 if (RepeatLoopEnd == true) { if (Compression == true) break; }
@@ -2063,7 +2063,7 @@ namespace DOOM.WAD
                 Compression = true;
             }
 
-            return new Graphic(Graphic, Origin);
+            return new Graphic(Image, Origin);
         }
 
         /// <summary>
@@ -2652,16 +2652,16 @@ namespace DOOM.WAD
                 bool SkyFloor = FloorTextureName == "F_SKY1";
                 bool SkyCeiling = CeilingTextureName == "F_SKY1";
 
-                object Wad_Obj_FloorTexture = SectorFile.Parent.LumpIndex[FloorTextureName];
-                object Wad_Obj_CeilingTexture = SectorFile.Parent.LumpIndex[CeilingTextureName];
+                object FloorLumpIndex = SectorFile.Parent.LumpIndex[FloorTextureName];
+                object CeilingLumpIndex = SectorFile.Parent.LumpIndex[CeilingTextureName];
 
-                if (Wad_Obj_FloorTexture == null)
+                if (FloorLumpIndex == null)
                     throw new Exception("Floor " + FloorTextureName + " not found.");
-                if (Wad_Obj_CeilingTexture == null)
+                if (CeilingLumpIndex == null)
                     throw new Exception("Ceiling " + CeilingTextureName + " not found.");
 
-                Lump FloorTexture = SectorFile.Parent.Lumps[(int)Wad_Obj_FloorTexture];
-                Lump CeilingTexture = SectorFile.Parent.Lumps[(int)Wad_Obj_CeilingTexture];
+                Lump FloorTexture = SectorFile.Parent.Lumps[(int)FloorLumpIndex];
+                Lump CeilingTexture = SectorFile.Parent.Lumps[(int)CeilingLumpIndex];
 
                 Sectors[Offset / 26] = new Sector
                     (
