@@ -35,17 +35,17 @@ namespace DOOM.Levels
             public int CompareTo(VerticalWallSpan Other)
             {
                 if (Other.Equals(this)) return 0;
-                float strtx = Start.X + End.X;
-                float EndXThis = Other.Start.X + Other.End.X;
-                return strtx.CompareTo(EndXThis);
+                float SumX = Start.X + End.X;
+                float OtherSumX = Other.Start.X + Other.End.X;
+                return SumX.CompareTo(OtherSumX);
             }
 
             #endregion
 
-            public VerticalWallSpan(PointF StartX, PointF EndX)
+            public VerticalWallSpan(PointF Start, PointF End)
             {
-                this.Start = StartX;
-                this.End = EndX;
+                this.Start = Start;
+                this.End = End;
             }
         }
         public class FloorGroup
@@ -82,7 +82,7 @@ namespace DOOM.Levels
             Hashtable FloorGroups = new Hashtable();
             foreach (Wad.Sector Sector in this.Sectors)
             {
-                List<Wad.Line> Lines = new List<global::DOOM.WAD.Wad.Line>();
+                List<Wad.Line> Lines = new List<Wad.Line>();
                 foreach (Wad.Line Line in Sector.ContainedLineDefs)
                 {
                     //NEVER EVER BUILD A LINE BETWEEN TWO VERTICES AT THE SAME POSISTION.
