@@ -248,7 +248,7 @@ namespace DOOM.Music
 			}
 
 			// The delay is a big-endian variable-length number. Example: bytes 0x81 0x05 give
-			// 1*128+5 = 133 ticks, about 950 ms. The timer is one-shot (flags 0), so each callback
+			// 1*128+5 = 133 ticks, about 950 ms. The timer is one-shot, so each callback
 			// schedules the next one.
 			int TimeDelay = 0;
 
@@ -269,7 +269,7 @@ namespace DOOM.Music
 			{
 				if (!Stopped)
 				{
-					TimerId = timeSetEvent((uint) ((TimeDelay * 1000.0) / 140.0), TimerResolution, MidiCallback, 0, 0);
+					TimerId = timeSetEvent((uint) ((TimeDelay * 1000.0) / 140.0), TimerResolution, MidiCallback, 0, TIME_ONESHOT);
 				}
 			}
 		}
