@@ -509,7 +509,6 @@ namespace DOOM
         {
             // Check whether the texture has any transparent pixels
             System.IO.MemoryStream MS = new System.IO.MemoryStream();
-            System.Drawing.Bitmap BMP = Texture;
 
             bool IsTransparent = false;
             unsafe 
@@ -517,7 +516,7 @@ namespace DOOM
                 int W = Texture.Width;
                 int H = Texture.Height;
 
-                System.Drawing.Imaging.BitmapData BMD = BMP.LockBits(new System.Drawing.Rectangle(0, 0, W, H),
+                System.Drawing.Imaging.BitmapData BMD = Texture.LockBits(new System.Drawing.Rectangle(0, 0, W, H),
                   System.Drawing.Imaging.ImageLockMode.ReadOnly, System.Drawing.Imaging.PixelFormat.Format32bppArgb);
 
                 int* ptr = (int*)BMD.Scan0.ToPointer();
@@ -532,12 +531,12 @@ namespace DOOM
                         break;
                     }
            
-                BMP.UnlockBits(BMD);
+                Texture.UnlockBits(BMD);
             }
 
             // Round-tripping through PNG in memory lets TextureLoader build the texture with its
             // alpha channel kept.
-            BMP.Save(MS, System.Drawing.Imaging.ImageFormat.Png);
+            Texture.Save(MS, System.Drawing.Imaging.ImageFormat.Png);
             MS.Seek(0, System.IO.SeekOrigin.Begin);
 
             ToAddTo.TextureList.Add(TextureLoader.FromStream(RenderDevice, MS));
@@ -644,7 +643,7 @@ namespace DOOM
                         // offset of 32 on a 64-wide texture shifts U by 0.5.
                         float TUL = (float)wall.TextureOffset.X / WH.X;
                         float TUR = TUL + TexWidth / WH.X;
-                        float TVL = (float)wall.TextureOffset.Y / WH.Y; ;
+                        float TVL = (float)wall.TextureOffset.Y / WH.Y;
                         float TVR = TVL + TexHeight / WH.Y;
 
                         // Reported only; the wall is still built with its top below its bottom.
